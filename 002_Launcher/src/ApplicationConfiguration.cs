@@ -6,6 +6,5 @@ static class ApplicationConfiguration
         // Call before any form is created; SetCompatibleTextRenderingDefault throws once a window
         // exists.
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
     }
 }

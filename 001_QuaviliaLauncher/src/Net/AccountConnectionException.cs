@@ -7,6 +7,13 @@ using System.Threading.Tasks;
 
 namespace Quavilia.Launcher.Net;
 
+public enum AccountError { Unavailable, CertificateMismatch, Rejected, Protocol }
+
+public interface IAccountAuthenticator
+{
+    Task<SessionGrant> CreateSessionAsync(ServerConnectionSettings settings, string user, string password, CancellationToken token);
+}
+
 /// <summary>
 /// This derives from IOException, so generic IO handlers still catch it. Reason lets the UI tell
 /// the cases apart.

@@ -56,11 +56,8 @@ public sealed partial class AccountProtocolConnection : IAsyncDisposable
                     return matches;
                 });
                 connection.stream = secure;
-                await secure.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
-                {
-                    TargetHost = checkedSettings.Host,
-                    EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13
-                }, timeout.Token);
+                await secure.AuthenticateAsClientAsync(checkedSettings.Host, null, SslProtocols.Tls12 | SslProtocols.Tls13, false)
+                    .WaitAsync(timeout.Token);
             }
             using var hello = await connection.ExchangeAsync(new { @operator = "hello", protocol = ProtocolVersion }, timeout.Token);
             RequireSuccess(hello.RootElement);
@@ -117,7 +114,7 @@ public sealed partial class AccountProtocolConnection : IAsyncDisposable
             if (length is < 2 or > MaximumFrame) throw new IOException();
             var reply = new byte[length + 4];
             await Exactly(stream, reply, token);
-            if (BitConverter.ToInt32(reply, length) != NetworkConfig.Checksum(header.Concat(reply[..length]).ToArray()))
+            if (BitConverter.ToInt32(reply, length) != NetworkConfig.Checksum(header.Concat(reply.Take(length)).ToArray()))
                 throw new IOException();
             return JsonDocument.Parse(reply.AsMemory(0, length));
         }

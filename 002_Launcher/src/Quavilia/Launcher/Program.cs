@@ -44,7 +44,7 @@ internal static class SelfUpdater {
     var temp = Candidate + ".download"; SafePaths.RejectLinks(temp); SafePaths.RejectLinks(Candidate); SafePaths.RejectLinks(Receipt);
     try {
       using var response = await http.GetAsync(release.Url, HttpCompletionOption.ResponseHeadersRead, token); response.EnsureSuccessStatusCode();
-      await using (var input = await response.Content.ReadAsStreamAsync(token)) await using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, true)) {
+      using (var input = await response.Content.ReadAsStreamAsync(token)) using (var output = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None, 128 * 1024, true)) {
         long count = 0; var buffer = new byte[128 * 1024]; int read;
         while ((read = await input.ReadAsync(buffer, token)) != 0) { count += read; if (count > 256L * 1024 * 1024) throw new InvalidDataException("Launcher demasiado grande."); await output.WriteAsync(buffer.AsMemory(0, read), token); }
       }
@@ -58,12 +58,12 @@ internal static class SelfUpdater {
     if (!Version.TryParse(pending.Version, out var remote) || remote <= Version.Parse(Program.CurrentVersion)) return false;
     if (!Patcher.IsHash(pending.Sha256) || !Hash(Candidate).Equals(pending.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("A atualização pendente do launcher foi alterada. Remove Launcher.new.exe e volta a tentar.");
     var helper = Path.Combine(Folder, "Launcher.update-helper.exe"); SafePaths.RejectLinks(helper); SafePaths.RejectLinks(Path.Combine(Folder, "Launcher.exe")); SafePaths.RejectLinks(Path.Combine(Folder, "Launcher.previous.exe"));
-    File.Copy(Environment.ProcessPath!, helper, true);
+    File.Copy(typeof(SelfUpdater).Assembly.Location, helper, true);
     var psi = new System.Diagnostics.ProcessStartInfo(helper) { UseShellExecute = false, WorkingDirectory = Folder, CreateNoWindow = true }; psi.ArgumentList.Add("--apply-self-update"); psi.ArgumentList.Add(Environment.ProcessId.ToString()); foreach (var arg in Environment.GetCommandLineArgs().Skip(1)) psi.ArgumentList.Add(arg);
     if (System.Diagnostics.Process.Start(psi) is null) throw new IOException("Não foi possível iniciar a atualização."); return true;
   }
   internal static int Apply(string[] args) {
-    if (!int.TryParse(Program.Value(args, "--apply-self-update"), out var processId) || !string.Equals(Path.GetFileName(Environment.ProcessPath), "Launcher.update-helper.exe", StringComparison.OrdinalIgnoreCase)) return 2;
+    if (!int.TryParse(Program.Value(args, "--apply-self-update"), out var processId) || !string.Equals(Path.GetFileName(typeof(SelfUpdater).Assembly.Location), "Launcher.update-helper.exe", StringComparison.OrdinalIgnoreCase)) return 2;
     try { using var process = System.Diagnostics.Process.GetProcessById(processId); if (!process.WaitForExit(30000)) return 3; } catch (ArgumentException) { }
     var executable = Path.Combine(Folder, "Launcher.exe"); SafePaths.RejectLinks(executable); SafePaths.RejectLinks(Candidate); SafePaths.RejectLinks(Receipt);
     var pending = JsonSerializer.Deserialize<Pending>(File.ReadAllText(Receipt), Program.Json) ?? throw new InvalidDataException("Registo inválido.");

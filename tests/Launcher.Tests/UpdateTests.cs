@@ -1,0 +1,75 @@
+using Quavilia.Launcher.Core;
+
+namespace Quavilia.Launcher.Tests;
+
+public sealed class UpdateTests : IDisposable
+{
+    const string DataFile = "Windows3D/Data/kingdoms.txt";
+    readonly StandIn.Server server = new();
+    readonly HttpClient http = new();
+    readonly string root = StandIn.Installation(), downloads = Path.Combine(StandIn.TempDir(), "downloads");
+
+    sealed class Reports : IProgress<PatchProgress>
+    {
+        internal readonly List<PatchProgress> All = [];
+        public void Report(PatchProgress value) => All.Add(value);
+    }
+
+    ReleaseFile Served(string path)
+    {
+        var full = Path.Combine(StandIn.Content, "game", path);
+        return new(path, StandIn.Hash(full), new FileInfo(full).Length, server.Url("files/" + path));
+    }
+
+    [Fact]
+    public async Task A_changed_file_is_listed_offline_and_repaired()
+    {
+        var manifest = new ReleaseManifest("1.0.0", [Served(DataFile)], null);
+        var target = SafePaths.GameFile(root, DataFile);
+        var patcher = new Patcher(http, downloads);
+        await patcher.ApplyAsync(root, manifest, new Reports(), default);
+        File.WriteAllText(target, "alterado");
+        Assert.Equal(DataFile, Assert.Single(await Patcher.DiffAsync(root, manifest, default)).Path);
+        var reports = new Reports();
+        await patcher.ApplyAsync(root, manifest, reports, default);
+        Assert.Equal(manifest.Files[0].Sha256, StandIn.Hash(target));
+        Assert.Contains(reports.All, report => report.Path == DataFile && report.Bytes == report.Total);
+        Assert.Equal("", reports.All.Last().Path);
+    }
+
+    [Fact]
+    public async Task A_download_with_another_hash_fails_and_leaves_nothing()
+    {
+        var manifest = new ReleaseManifest("1.0.0", [Served(DataFile) with { Sha256 = new string('0', 64) }], null);
+        await Assert.ThrowsAsync<InvalidDataException>(() => new Patcher(http, downloads).ApplyAsync(root, manifest, new Reports(), default));
+        Assert.False(File.Exists(SafePaths.GameFile(root, DataFile)));
+        Assert.Empty(Directory.GetFiles(downloads));
+    }
+
+    [Fact]
+    public void Validate_refuses_a_path_that_leaves_the_root_and_a_repeated_path()
+    {
+        var file = Served(DataFile);
+        Assert.Throws<InvalidDataException>(() => Patcher.Validate(root, new("1.0.0", [file with { Path = "../fora.txt" }], null)));
+        Assert.Throws<InvalidDataException>(() => Patcher.Validate(root, new("1.0.0", [file, file with { Path = DataFile.ToUpperInvariant() }], null)));
+    }
+
+    [Fact]
+    public async Task Self_update_keeps_a_checked_newer_launcher_and_refuses_another_hash()
+    {
+        var file = Served(DataFile);
+        var candidate = Path.Combine(AppContext.BaseDirectory, "Launcher.new.exe");
+        var receipt = Path.Combine(AppContext.BaseDirectory, "launcher-update.json");
+        try
+        {
+            await Assert.ThrowsAsync<InvalidDataException>(() => SelfUpdater.DownloadAsync(http, new("99.0.0", file.Url, new string('0', 64)), default));
+            Assert.False(File.Exists(candidate) || File.Exists(receipt));
+            Assert.True(await SelfUpdater.DownloadAsync(http, new("99.0.0", file.Url, file.Sha256), default));
+            Assert.Equal(file.Sha256, StandIn.Hash(candidate));
+            Assert.Contains("99.0.0", File.ReadAllText(receipt));
+        }
+        finally { File.Delete(candidate); File.Delete(receipt); }
+    }
+
+    public void Dispose() { http.Dispose(); server.Dispose(); }
+}
