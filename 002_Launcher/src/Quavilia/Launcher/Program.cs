@@ -20,7 +20,11 @@ internal static class Program {
       var dataArg = Value(args, "--data-directory");
       var dataRoot = dataArg is not null ? Path.GetFullPath(dataArg) : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "KingdomsOfQuavilia");
       Directory.CreateDirectory(dataRoot);
-      using var mutex = new Mutex(true, "Local\\QuaviliaLauncher-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(root.ToUpperInvariant()))).Substring(0, 20), out var created);
+      var instance = "QuaviliaLauncher-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(root.ToUpperInvariant()))).Substring(0, 20);
+      using var mutex = new Mutex(true, "Local\\" + instance, out var created);
+      // Mono keeps named mutexes inside one process; a lock on a file of the same name holds across processes there too.
+      using var instanceLock = new FileStream(Path.Combine(Path.GetTempPath(), instance + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+      try { if (created) instanceLock.Lock(0, 1); } catch (IOException) { created = false; }
       if (!created) { MessageBox.Show("O launcher já está aberto para esta instalação.", "Kingdoms of Quavilia"); return 0; }
       if (!offline && SelfUpdater.TryApplyPending()) return 0;
       var manifestUrl = Value(args, "--manifest-url") ?? ManifestUrl;
