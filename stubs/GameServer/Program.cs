@@ -22,7 +22,7 @@ var accountPort = int.Parse(Value(args, "--account-port") ?? "7000");
 var gameVersion = Value(args, "--game-version") ?? "1.0.0";
 var launcherVersion = Value(args, "--launcher-version") ?? "1.0.1";
 var certificateFile = Value(args, "--certificate");
-var certificate = certificateFile is null ? null : new X509Certificate2(certificateFile, Value(args, "--certificate-password") ?? "");
+var certificate = certificateFile is null ? null : new X509Certificate2(certificateFile, "");
 
 var accounts = new TcpListener(IPAddress.Loopback, accountPort);
 accounts.Start();
