@@ -71,5 +71,27 @@ public sealed class UpdateTests : IDisposable
         finally { File.Delete(candidate); File.Delete(receipt); }
     }
 
+    [Fact]
+    public void Self_update_helper_waits_for_the_old_launcher_then_swaps_in_the_new_one_and_starts_it()
+    {
+        var folder = StandIn.TempDir();
+        var root = StandIn.Installation();
+        foreach (var built in Directory.GetFiles(Path.GetDirectoryName(StandIn.Built("002_Launcher", "Launcher.exe"))!))
+            File.Copy(built, Path.Combine(folder, Path.GetFileName(built)));
+        var launcher = Path.Combine(folder, "Launcher.exe");
+        File.Copy(launcher, Path.Combine(folder, "Launcher.new.exe"));
+        File.Copy(launcher, Path.Combine(folder, "Launcher.update-helper.exe"));
+        File.WriteAllText(Path.Combine(folder, "launcher-update.json"), $"{{\"sha256\":\"{StandIn.Hash(launcher)}\",\"version\":\"99.0.0\"}}");
+        string[] Preview(string png) => ["--installation-root", root, "--data-directory", Path.Combine(root, "data"), "--render-preview", Path.Combine(root, png)];
+        using var old = StandIn.Start(launcher, Preview("old.png"));
+        using var helper = StandIn.Start(Path.Combine(folder, "Launcher.update-helper.exe"), ["--apply-self-update", old.Id.ToString(), .. Preview("new.png")]);
+        Assert.True(helper.WaitForExit(60_000));
+        Assert.Equal(0, helper.ExitCode);
+        Assert.True(old.HasExited);
+        Assert.True(File.Exists(Path.Combine(folder, "Launcher.previous.exe")) && !File.Exists(Path.Combine(folder, "launcher-update.json")));
+        for (var waited = 0; waited < 60_000 && !File.Exists(Path.Combine(root, "new.png")); waited += 200) Thread.Sleep(200);
+        Assert.True(File.Exists(Path.Combine(root, "new.png")));
+    }
+
     public void Dispose() { http.Dispose(); server.Dispose(); }
 }

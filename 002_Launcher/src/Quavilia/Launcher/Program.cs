@@ -5,7 +5,7 @@ using Quavilia.Launcher.Core;
 
 namespace Quavilia.Launcher;
 internal static class Program {
-  internal const string ManifestUrl = "http://203.0.113.10/quavilia/manifest.json";
+  internal const string ManifestUrl = "https://203.0.113.10/quavilia/manifest.json";
   internal const string NewsUrl = "http://203.0.113.10/quavilia/news.html";
   internal static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase, WriteIndented = true };
   internal static string CurrentVersion => typeof(Program).Assembly.GetName().Version!.ToString(3);
@@ -68,7 +68,7 @@ internal static class SelfUpdater {
   }
   internal static int Apply(string[] args) {
     if (!int.TryParse(Program.Value(args, "--apply-self-update"), out var processId) || !string.Equals(Path.GetFileName(typeof(SelfUpdater).Assembly.Location), "Launcher.update-helper.exe", StringComparison.OrdinalIgnoreCase)) return 2;
-    try { using var process = System.Diagnostics.Process.GetProcessById(processId); if (!process.WaitForExit(30000)) return 3; } catch (ArgumentException) { }
+    try { using var process = System.Diagnostics.Process.GetProcessById(processId); if (!SpinWait.SpinUntil(() => process.HasExited, 30000)) return 3; } catch (ArgumentException) { }
     var executable = Path.Combine(Folder, "Launcher.exe"); SafePaths.RejectLinks(executable); SafePaths.RejectLinks(Candidate); SafePaths.RejectLinks(Receipt);
     var pending = JsonSerializer.Deserialize<Pending>(File.ReadAllText(Receipt), Program.Json) ?? throw new InvalidDataException("Registo inválido.");
     if (!Version.TryParse(pending.Version, out var remote) || remote <= Version.Parse(Program.CurrentVersion)) return 5;
