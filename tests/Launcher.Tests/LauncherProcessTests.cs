@@ -8,7 +8,7 @@ namespace Quavilia.Launcher.Tests;
 /// </summary>
 public sealed class LauncherProcessTests
 {
-    static readonly string Launcher = StandIn.Built("002_Launcher", "Launcher.exe");
+    static readonly string Launcher = StandIn.Built("Launcher", "Launcher.exe");
 
     [Fact]
     public void Start_with_render_preview_saves_the_window_and_exits()

@@ -76,7 +76,7 @@ public sealed class UpdateTests : IDisposable
     {
         var folder = StandIn.TempDir();
         var root = StandIn.Installation();
-        foreach (var built in Directory.GetFiles(Path.GetDirectoryName(StandIn.Built("002_Launcher", "Launcher.exe"))!))
+        foreach (var built in Directory.GetFiles(Path.GetDirectoryName(StandIn.Built("Launcher", "Launcher.exe"))!))
             File.Copy(built, Path.Combine(folder, Path.GetFileName(built)));
         var launcher = Path.Combine(folder, "Launcher.exe");
         File.Copy(launcher, Path.Combine(folder, "Launcher.new.exe"));
