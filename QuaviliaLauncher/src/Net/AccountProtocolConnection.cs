@@ -103,7 +103,7 @@ public sealed partial class AccountProtocolConnection : IAsyncDisposable
             var frame = new byte[4 + bytes.Length + 4];
             BitConverter.GetBytes(bytes.Length).CopyTo(frame, 0);
             bytes.CopyTo(frame, 4);
-            BitConverter.GetBytes(NetworkConfig.Checksum(frame, 0, 4 + bytes.Length)).CopyTo(frame, 4 + bytes.Length);
+            BitConverter.GetBytes(AccountFrame.Checksum(frame, 0, 4 + bytes.Length)).CopyTo(frame, 4 + bytes.Length);
             await stream.WriteAsync(frame, token);
             await stream.FlushAsync(token);
             var header = new byte[4];
@@ -114,7 +114,7 @@ public sealed partial class AccountProtocolConnection : IAsyncDisposable
             if (length is < 2 or > MaximumFrame) throw new IOException();
             var reply = new byte[length + 4];
             await Exactly(stream, reply, token);
-            if (BitConverter.ToInt32(reply, length) != NetworkConfig.Checksum(header.Concat(reply.Take(length)).ToArray()))
+            if (BitConverter.ToInt32(reply, length) != AccountFrame.Checksum(header.Concat(reply.Take(length)).ToArray()))
                 throw new IOException();
             return JsonDocument.Parse(reply.AsMemory(0, length));
         }

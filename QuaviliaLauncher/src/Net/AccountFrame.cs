@@ -9,7 +9,7 @@ namespace Quavilia.Launcher.Net;
 /// <summary>
 /// The trailing checksum of an account frame: CRC-32 over the 4-byte length and the JSON.
 /// </summary>
-public static class NetworkConfig
+public static class AccountFrame
 {
     public static int Checksum(byte[] data, int offset, int count) => unchecked((int)Crc32.HashToUInt32(data.AsSpan(offset, count)));
 
