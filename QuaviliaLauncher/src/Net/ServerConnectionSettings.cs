@@ -41,7 +41,7 @@ public sealed record ServerConnectionSettings(string Host, int Port, string Cert
         var host = uri!.Host.Trim('[', ']');
         if (local && !host.Equals("localhost", StringComparison.OrdinalIgnoreCase))
         {
-            if (!IPAddress.TryParse(host, out var off) || !IPAddress.IsLoopback(off))
+            if (!IPAddress.TryParse(host, out var ip) || !IPAddress.IsLoopback(ip))
                 throw new InvalidDataException("O modo local de teste só pode ligar a este computador.");
         }
         // "AB:CD ..." and "abcd..." both become one form: 64 hex digits, which is the 32 bytes of

@@ -15,7 +15,7 @@ sealed class AccountStore
     // Select online authentication only when an explicit server contract is
     // present in the installation or beside the launcher.
     string? ConfigPath => new[] { Path.Combine(installationRoot, "Windows3D", "client-server.json"), Path.Combine(AppContext.BaseDirectory, "client-server.json") }.FirstOrDefault(File.Exists);
-    internal bool ONLINE_LOGIN => ConfigPath != null;
+    internal bool OnlineLogin => ConfigPath != null;
     /// <summary>
     /// A missing file, invalid JSON or absent "user" property all give an empty name.
     /// </summary>

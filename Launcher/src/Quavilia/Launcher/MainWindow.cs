@@ -343,7 +343,7 @@ internal sealed class MainWindow : Form
     {
         using var form=Dialog(T("A tua conta","Your account"),430,425);
         using var loginCancellation=new CancellationTokenSource();
-        var online=accounts.ONLINE_LOGIN;
+        var online=accounts.OnlineLogin;
         form.Controls.Add(LabelAt(T("CONTA ONLINE","ONLINE ACCOUNT"),26,24,370,28,12,Gold,FontStyle.Bold,"Segoe UI"));
         form.Controls.Add(LabelAt(online?T("Entra com a tua conta do jogo. A sessão dura 12 h.\nA palavra-passe e o token não são guardados.","Sign in with your game account. Sessions last 12 h.\nYour password and token are not saved."):
             T("Falta client-server.json na instalação.\nPodes continuar como convidado.","client-server.json is missing from the installation.\nYou can continue as a guest."),26,60,375,50,10,Muted,FontStyle.Regular,"Segoe UI"));
