@@ -41,8 +41,7 @@ internal sealed class MainWindow : Form
         if(!File.Exists(image))image=Path.Combine(root,"Launcher","art","background.png");
         // The image is copied into a new Bitmap so the file handle can be released by the using.
         if(File.Exists(image)){using var source=Image.FromFile(image);art=new Bitmap(source);}
-        var title=LabelAt("KINGDOMS\nOF QUAVILIA",34,28,330,86,25,Gold,FontStyle.Bold,"Georgia");
-        Controls.Add(title);
+        Controls.Add(LabelAt("KINGDOMS\nOF QUAVILIA",34,28,330,86,25,Gold,FontStyle.Bold,"Georgia"));
         version.SetBounds(770,32,290,22);version.TextAlign=ContentAlignment.MiddleRight;version.ForeColor=Muted;Controls.Add(version);
         identity.SetBounds(695,66,365,26);identity.TextAlign=ContentAlignment.MiddleRight;identity.ForeColor=Color.WhiteSmoke;Controls.Add(identity);
         ConfigureButton(accountButton,808,101,118,34,false);ConfigureButton(settingsButton,938,101,122,34,false);
